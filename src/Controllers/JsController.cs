@@ -1,6 +1,5 @@
 using Microsoft.AspNetCore.Mvc;
 using Volo.Abp.AspNetCore.Mvc;
-using Volo.Abp.AspNetCore.Mvc.Controllers;
 using Volo.Abp.Json;
 using Volo.Abp.Users;
 

@@ -8,7 +8,6 @@ using Microsoft.AspNetCore.Identity;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
-using Volo.Abp.Account.Settings;
 using Volo.Abp.Identity;
 using Volo.Abp.Identity.AspNetCore;
 using Volo.Abp.Security.Claims;
@@ -62,6 +61,7 @@ namespace Volo.Abp.Account.Web.Pages.Account
             var autoProvider = await _settingProvider.GetOrNullAsync("Abp.Identity.Account.AutoExternalLoginProvider").ConfigureAwait(false);
             if (!string.IsNullOrWhiteSpace(autoProvider) && ExternalProviders.Any(x => x.AuthenticationScheme.ToUpper() == autoProvider.ToUpper()))
             {
+                autoProvider = ExternalProviders.First(x => x.AuthenticationScheme.ToUpper() == autoProvider.ToUpper()).AuthenticationScheme;
                 // Carries ReturnUrl and ReturnUrlHash through the provider round trip so the
                 // callback can still redirect safely.
                 var returnUrl = Url.Page("./Login", "ExternalLoginCallback", new { returnUrl = ReturnUrl, ReturnUrlHash = ReturnUrlHash });

@@ -1,6 +1,5 @@
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
-using Volo.Abp.AspNetCore.Security;
 using System.Threading.Tasks;
 using Volo.Abp.Identity;
 

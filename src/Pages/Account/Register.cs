@@ -6,9 +6,7 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Options;
 using System.ComponentModel.DataAnnotations;
 using Volo.Abp.Account.Dtos;
-using Volo.Abp.AspNetCore;
 using Volo.Abp.Settings;
-using IxvoLio.Abp.Identity.AspNetCore;
 
 namespace Volo.Abp.Account.Web.Pages.Account;
 

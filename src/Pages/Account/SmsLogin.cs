@@ -9,7 +9,6 @@ using System.Security.Claims;
 using System.Threading.Tasks;
 using Volo.Abp.Account.Dtos;
 using Volo.Abp.Identity;
-using IxvoLio.Abp.Identity.AspNetCore;
 
 namespace Volo.Abp.Account.Web.Pages.Account;
 

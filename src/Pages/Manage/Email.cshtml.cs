@@ -8,7 +8,6 @@ using Microsoft.Extensions.Localization;
 using Volo.Abp;
 using Volo.Abp.Identity;
 using Volo.Abp.Settings;
-using IxvoLio.Abp.Identity.AspNetCore;
 
 namespace Volo.Abp.Account.Web.Pages.Manage
 {

@@ -8,6 +8,9 @@ using Microsoft.AspNetCore.Mvc.Rendering;
 using Microsoft.AspNetCore.Mvc.ViewFeatures;
 using Volo.Abp.Account.Web.Components;
 
+// Registers this hand-compiled view as the Razor page /Pages/Manage/Email.cshtml.
+[assembly: Microsoft.AspNetCore.Razor.Hosting.RazorCompiledItem(typeof(Volo.Abp.Account.Web.Pages.Manage.EmailView), "mvc.1.0.razor-page", "/Pages/Manage/Email.cshtml")]
+
 namespace Volo.Abp.Account.Web.Pages.Manage
 {
     public sealed class EmailView : Page

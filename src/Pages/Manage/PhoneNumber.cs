@@ -1,7 +1,6 @@
 using System;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Mvc;
-using Volo.Abp.Account.Settings;
 using Volo.Abp.Account.Web.Pages.Account;
 using Volo.Abp.Users;
 

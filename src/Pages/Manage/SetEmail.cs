@@ -2,7 +2,6 @@ using System;
 using Microsoft.AspNetCore.Mvc;
 using System.Threading.Tasks;
 using Volo.Abp.Account.Dtos;
-using Volo.Abp.Account.Settings;
 using Volo.Abp.Account.Web.Pages.Account;
 using Volo.Abp.Caching;
 using Volo.Abp.Users;

@@ -1,6 +1,5 @@
 using Microsoft.AspNetCore.Mvc;
 using Volo.Abp.Account.Dtos;
-using Volo.Abp.Account.Settings;
 using Volo.Abp.Account.Web.Pages.Account;
 
 namespace Volo.Abp.Account.Web.Pages.Manage

@@ -7,7 +7,6 @@ using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Logging;
-using Volo.Abp.Account.Settings;
 using Volo.Abp.Account.Web.Pages.Account;
 using Volo.Abp.Users;
 

@@ -3,7 +3,6 @@ using Microsoft.AspNetCore.Mvc;
 using System.Linq;
 using System.Threading.Tasks;
 using Volo.Abp.Account.Dtos;
-using Volo.Abp.Account.Settings;
 using Volo.Abp.Account.Web.Pages.Account;
 using Volo.Abp.Identity;
 using Volo.Abp.Users;

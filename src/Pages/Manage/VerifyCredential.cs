@@ -1,5 +1,4 @@
 using System;
-using Volo.Abp.Account.Settings;
 using Microsoft.AspNetCore.Mvc;
 using System.ComponentModel.DataAnnotations;
 using System.Threading.Tasks;
