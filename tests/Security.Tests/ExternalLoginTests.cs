@@ -79,7 +79,7 @@ public class ExternalLoginTests : IClassFixture<SiteFactory>
     }
 
     [Fact]
-    public async Task LinkedAccounts_LinkShowsTheName_UnlinkRemovesIt_UnknownPairReturnsToTheList()
+    public async Task LinkedAccounts_LinkShowsTheName_UnlinkRemovesIt_UnknownPairReturnsToTheList_OnlyItsOwnChallengeLinks()
     {
         var browser = _site.NewBrowser();
         await browser.RegisterAsync("13100000002", "Passw0rd!");
@@ -90,10 +90,14 @@ public class ExternalLoginTests : IClassFixture<SiteFactory>
         await browser.PostAsync("/Manage/ThirdPartyAccountUnBind", new() { ["provider"] = "GitHub", ["providerKey"] = "gh-link" },
             "/Manage/ThirdPartyAccountUnBind?provider=GitHub&providerKey=gh-link");
         var unlinked = await browser.GetStringAsync("/Manage/ThirdPartyAccountBind");
+        await browser.ExternalSignInAsync("/Account/Login?handler=ExternalLogin&provider=WeChat", "wx-pending");
+        var notStarted = await browser.GetStringAsync("/Manage/ThirdPartyAccountBind?handler=ExternalLoginCallback");
 
         Assert.Contains("octo-cat", linked);
         Assert.Contains("providerKey=gh-link", linked);
         Assert.Equal("ThirdPartyAccountBind", unknown.Headers.Location.OriginalString);
         Assert.DoesNotContain("providerKey=gh-link", unlinked);
+        Assert.Contains("未知的第三方绑定", notStarted);
+        Assert.DoesNotContain("providerKey=wx-pending", notStarted);
     }
 }

@@ -240,7 +240,7 @@ namespace Volo.Abp.Account.Web.Pages.Account
             {
                 Identity = IdentitySecurityLogIdentityConsts.IdentityExternal,
                 Action = result.ToIdentitySecurityLogAction(),
-                UserName = user.Name,
+                UserName = user.UserName,
                 ExtraProperties = {
                     { "Provider", loginInfo.ProviderDisplayName }
                 }

@@ -36,7 +36,7 @@ namespace Volo.Abp.Account.Web.Pages.Manage
         public virtual async Task<IActionResult> OnGetExternalLoginAsync(string provider)
         {
             var callbackUrl = Url.Page("./ThirdPartyAccountBind", pageHandler: "ExternalLoginCallback");
-            var properties = SignInManager.ConfigureExternalAuthenticationProperties(provider, callbackUrl);
+            var properties = SignInManager.ConfigureExternalAuthenticationProperties(provider, callbackUrl, CurrentUser.GetId().ToString());
             // Records the chosen provider in the authentication properties so it travels through
             // the challenge and back.
             properties.Items["scheme"] = provider;
@@ -46,9 +46,9 @@ namespace Volo.Abp.Account.Web.Pages.Manage
         public virtual async Task<IActionResult> OnGetExternalLoginCallbackAsync(string remoteError = null)
         {
             // The user is loaded before the external info is read; the link goes to the signed-in
-            // account, not to one found by the login.
+            // account, not to one found by the login, and only from a challenge this user started.
             var user = await UserManager.GetByIdAsync(CurrentUser.GetId()).ConfigureAwait(false);
-            var loginInfo = await SignInManager.GetExternalLoginInfoAsync().ConfigureAwait(false);
+            var loginInfo = await SignInManager.GetExternalLoginInfoAsync(user.Id.ToString()).ConfigureAwait(false);
             if (loginInfo == null)
             {
                 Logger.LogWarning("External login info is not available");
@@ -83,9 +83,9 @@ namespace Volo.Abp.Account.Web.Pages.Manage
                                 claims.Add(new Claim(claim.Type, claim.Value));
                             }
                         }
-                        // Removing before adding replaces earlier values for the same claims
-                        // instead of stacking duplicates on relinking.
-                        await UserManager.RemoveClaimsAsync(user, claims).ConfigureAwait(false);
+                        // Removing the user's claims of the same types before adding replaces earlier
+                        // values instead of stacking duplicates on relinking.
+                        await UserManager.RemoveClaimsAsync(user, (await UserManager.GetClaimsAsync(user).ConfigureAwait(false)).Where(x => claims.Any(c => c.Type == x.Type))).ConfigureAwait(false);
                         await UserManager.AddClaimsAsync(user, claims).ConfigureAwait(false);
                     }
                 }
