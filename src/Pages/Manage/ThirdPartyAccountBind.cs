@@ -18,7 +18,7 @@ namespace Volo.Abp.Account.Web.Pages.Manage
     /// </summary>
     public class ThirdPartyAccountBind : AccountManagePageModel
     {
-        public List<ExternalProviderModel> ALlLogins { get; set; } = new List<ExternalProviderModel>();
+        public List<ExternalProviderModel> AllLogins { get; set; } = new List<ExternalProviderModel>();
 
         private readonly IAuthenticationSchemeProvider _schemeProvider;
 
@@ -114,7 +114,7 @@ namespace Volo.Abp.Account.Web.Pages.Manage
                 .ToList();
 
             // Cleared first so that calling this twice in one request does not duplicate entries.
-            ALlLogins.Clear();
+            AllLogins.Clear();
 
             foreach (var scheme in schemes)
             {
@@ -138,7 +138,7 @@ namespace Volo.Abp.Account.Web.Pages.Manage
                     model.UserName = claim.ClaimValue;
                 }
 
-                ALlLogins.Add(model);
+                AllLogins.Add(model);
             }
         }
     }
