@@ -32,7 +32,7 @@ namespace Volo.Abp.Account.Web.Pages.Manage
         }
         public async Task<IActionResult> OnGetAsync()
         {
-            await NormalizeUrlAsync().ConfigureAwait(false);
+            await LoadUserStateAsync().ConfigureAwait(false);
             // Without a live verification entry the user is sent to confirm identity first.
             if (!Verified) return Redirect("Credential?type=2");
             return Page();
@@ -40,7 +40,7 @@ namespace Volo.Abp.Account.Web.Pages.Manage
 
         public virtual async Task<IActionResult> OnPostAsync()
         {
-            await NormalizeUrlAsync().ConfigureAwait(false);
+            await LoadUserStateAsync().ConfigureAwait(false);
 
             // Rechecked on post because the ten-minute entry may have expired since the form was
             // shown.
@@ -61,7 +61,7 @@ namespace Volo.Abp.Account.Web.Pages.Manage
 
         }
 
-        protected virtual async Task NormalizeUrlAsync()
+        protected virtual async Task LoadUserStateAsync()
         {
             var user = await UserManager.GetByIdAsync(CurrentUser.GetId()).ConfigureAwait(false);
 

@@ -31,14 +31,14 @@ namespace Volo.Abp.Account.Web.Pages.Manage
         }
         public async Task<IActionResult> OnGetAsync()
         {
-            await NormalizeUrlAsync().ConfigureAwait(false);
+            await LoadUserStateAsync().ConfigureAwait(false);
             if (!Verified) return Redirect("Credential?type=1");          
             return Page();
         }
 
         public virtual async Task<IActionResult> OnPostAsync()
         {
-            await NormalizeUrlAsync().ConfigureAwait(false);
+            await LoadUserStateAsync().ConfigureAwait(false);
             
             // Rechecked on post since the verification entry expires ten minutes after it was
             // written.
@@ -59,7 +59,7 @@ namespace Volo.Abp.Account.Web.Pages.Manage
 
         }
 
-        protected virtual async Task NormalizeUrlAsync()
+        protected virtual async Task LoadUserStateAsync()
         {
             var user = await UserManager.GetByIdAsync(CurrentUser.GetId()).ConfigureAwait(false);
 

@@ -29,7 +29,7 @@ namespace Volo.Abp.Account.Web.Pages.Manage
 
         public async Task<IActionResult> OnGetAsync()
         {
-            await NormalizeUrlAsync().ConfigureAwait(false);
+            await LoadUserStateAsync().ConfigureAwait(false);
             return Page();
         }
 
@@ -99,12 +99,12 @@ namespace Volo.Abp.Account.Web.Pages.Manage
             }
 
             // Rebuilt after the change so the list reflects the new link and name claim.
-            await NormalizeUrlAsync().ConfigureAwait(false);
+            await LoadUserStateAsync().ConfigureAwait(false);
 
             return Page();
         }
 
-        protected virtual async Task NormalizeUrlAsync()
+        protected virtual async Task LoadUserStateAsync()
         {
             var user = await UserManager.GetByIdAsync(CurrentUser.GetId()).ConfigureAwait(false);
 

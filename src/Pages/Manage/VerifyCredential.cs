@@ -53,7 +53,7 @@ namespace Volo.Abp.Account.Web.Pages.Manage
         }
         public virtual async Task<IActionResult> OnGetAsync()
         {
-            await NormalizeUrlAsync().ConfigureAwait(false);
+            await LoadUserStateAsync().ConfigureAwait(false);
             return Page();
         }
 
@@ -96,13 +96,13 @@ namespace Volo.Abp.Account.Web.Pages.Manage
             }
 
             // Reloaded on failure because these display fields are not bound from the post.
-            await NormalizeUrlAsync().ConfigureAwait(false);
+            await LoadUserStateAsync().ConfigureAwait(false);
 
             Alerts.Danger("验证身份失败，请重试");
             return Page();
         }
 
-        protected virtual async Task NormalizeUrlAsync()
+        protected virtual async Task LoadUserStateAsync()
         {
             var user = await UserManager.GetByIdAsync(CurrentUser.GetId()).ConfigureAwait(false);
 
