@@ -73,10 +73,10 @@ namespace Volo.Abp.Account.Web.Pages.Account
                 Token = Code,
             }).ConfigureAwait(false);
 
-            var user2 = await UserManager.GetByIdAsync(user.Id).ConfigureAwait(false);
+            var identityUser = await UserManager.GetByIdAsync(user.Id).ConfigureAwait(false);
             // Lockout is checked only after the code is accepted. A locked-out user stops here,
             // before the login is linked.
-            if (UserManager.SupportsUserLockout && await UserManager.IsLockedOutAsync(user2).ConfigureAwait(false))
+            if (UserManager.SupportsUserLockout && await UserManager.IsLockedOutAsync(identityUser).ConfigureAwait(false))
             {
                 Alerts.Warning(L["UserLockedOutMessage"]);
                 return Page();
@@ -84,13 +84,13 @@ namespace Volo.Abp.Account.Web.Pages.Account
 
             // Skips linking when this provider and key are already linked under the user's tenant,
             // so a repeated bind adds no duplicate.
-            if (!user2.Logins.Any(x => x.TenantId == user2.TenantId && x.LoginProvider == loginInfo.LoginProvider && x.ProviderKey == loginInfo.ProviderKey))
+            if (!identityUser.Logins.Any(x => x.TenantId == identityUser.TenantId && x.LoginProvider == loginInfo.LoginProvider && x.ProviderKey == loginInfo.ProviderKey))
             {
-                (await UserManager.AddLoginAsync(user2, new UserLoginInfo(loginInfo.LoginProvider, loginInfo.ProviderKey, loginInfo.ProviderDisplayName)).ConfigureAwait(false)).CheckErrors();
+                (await UserManager.AddLoginAsync(identityUser, new UserLoginInfo(loginInfo.LoginProvider, loginInfo.ProviderKey, loginInfo.ProviderDisplayName)).ConfigureAwait(false)).CheckErrors();
             }
 
             // Session cookie only.
-            await SignInManager.SignInAsync(user2, isPersistent: false).ConfigureAwait(false);
+            await SignInManager.SignInAsync(identityUser, isPersistent: false).ConfigureAwait(false);
             return await RedirectSafelyAsync(ReturnUrl, ReturnUrlHash).ConfigureAwait(false);
         }
     }

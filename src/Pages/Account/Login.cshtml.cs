@@ -168,12 +168,12 @@ namespace Volo.Abp.Account.Web.Pages.Account
             if (result.Succeeded)
             {
                 // The lookup may return null, so the user name is read null-safely.
-                var user1 = await UserManager.FindByLoginAsync(loginInfo.LoginProvider, loginInfo.ProviderKey).ConfigureAwait(false);
+                var linkedUser = await UserManager.FindByLoginAsync(loginInfo.LoginProvider, loginInfo.ProviderKey).ConfigureAwait(false);
                 await IdentitySecurityLogManager.SaveAsync(new IdentitySecurityLogContext
                 {
                     Identity = IdentitySecurityLogIdentityConsts.IdentityExternal,
                     Action = result.ToIdentitySecurityLogAction(),
-                    UserName = user1?.UserName,
+                    UserName = linkedUser?.UserName,
                     ExtraProperties = {
                         { "Provider", loginInfo.ProviderDisplayName }
                     }
