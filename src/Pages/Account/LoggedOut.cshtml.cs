@@ -45,16 +45,12 @@ namespace Volo.Abp.Account.Web.Pages.Account
         {
             if (!PostLogoutRedirectUri.IsNullOrWhiteSpace())
             {
-                var url =
-                    Url.Content(await GetRedirectUrlAsync(PostLogoutRedirectUri).ConfigureAwait(false));
-                PostLogoutRedirectUri = url;
+                PostLogoutRedirectUri = Url.Content(await GetRedirectUrlAsync(PostLogoutRedirectUri).ConfigureAwait(false));
             }
 
             if (!SignOutIframeUrl.IsNullOrWhiteSpace())
             {
-                var url =
-                    Url.Content(await GetRedirectUrlAsync(SignOutIframeUrl).ConfigureAwait(false));
-                SignOutIframeUrl = url;
+                SignOutIframeUrl = Url.Content(await GetRedirectUrlAsync(SignOutIframeUrl).ConfigureAwait(false));
             }
         }
     }

@@ -79,7 +79,6 @@ namespace Volo.Abp.Account.Web.Pages.Account
         /// </summary>
         public async Task<IActionResult> OnPostAsync()
         {
-            IActionResult result=null;
             try
             {
                 var sign = await _accountAppService.SmartSigninAsync(new SmartSigninDto {
@@ -101,8 +100,7 @@ namespace Volo.Abp.Account.Web.Pages.Account
             // The provider list is not posted back, so it is reloaded before the page renders
             // again.
             ExternalProviders = await GetExternalProviders().ConfigureAwait(false);
-            result = Page();
-            return result;
+            return Page();
         }
 
         public virtual async Task<IActionResult> OnGetExternalLoginAsync(string provider)

@@ -81,7 +81,6 @@ public class Register : AccountLoginPageModel
         // Not persistent: the cookie lasts only for the browser session.
         await SignInManager.SignInAsync(identityUser, false);
         // Only local return URLs are followed; others fall back to a default page.
-        var redirectResult = await RedirectSafelyAsync(ReturnUrl, ReturnUrlHash).ConfigureAwait(false);
-        return redirectResult;
+        return await RedirectSafelyAsync(ReturnUrl, ReturnUrlHash).ConfigureAwait(false);
     }
 }

@@ -63,8 +63,7 @@ public class SmsLogin : AccountLoginPageModel
             }
 
             await SignInManager.SignInAsync(identityUser, false);
-            var redirectResult = await RedirectSafelyAsync(ReturnUrl, ReturnUrlHash).ConfigureAwait(false);
-            return redirectResult;
+            return await RedirectSafelyAsync(ReturnUrl, ReturnUrlHash).ConfigureAwait(false);
 
         }
         catch (Exception ex)

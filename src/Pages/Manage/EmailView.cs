@@ -1,6 +1,5 @@
 using System;
 using System.Threading.Tasks;
-using Microsoft.AspNetCore.Html;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Razor.Internal;
 using Microsoft.AspNetCore.Mvc.RazorPages;
@@ -40,8 +39,7 @@ namespace Volo.Abp.Account.Web.Pages.Manage
             ViewBag.Title = "安全邮箱";
             WriteLiteral("<div class=\"admin-container\">\r\n    ");
             // The sidebar key marks this page as the active entry.
-            IHtmlContent sidebar = await Component.InvokeAsync(typeof(PageSidebarViewComponent), "Manage.Email").ConfigureAwait(false);
-            Write(sidebar);
+            Write(await Component.InvokeAsync(typeof(PageSidebarViewComponent), "Manage.Email").ConfigureAwait(false));
             WriteLiteral("\r\n    <div class=\"main_body\">\r\n        <ul class=\"tab-nav nav\">\r\n            <li><i></i>安全邮箱</li>\r\n        </ul>\r\n        <div class=\"main_content\">\r\n            <div class=\"content\">\r\n");
 
             // The same blank check also picks the button label below, so an empty or
