@@ -70,11 +70,11 @@ namespace Volo.Abp.Account.Web.Pages.Manage
                             // Name identifier and name claims are renamed with a provider prefix,
                             // for example "GitHub:id", so claims from different providers do not
                             // collide.
-                            if (claim.Type.Equals("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/nameidentifier"))
+                            if (claim.Type.Equals(ClaimTypes.NameIdentifier))
                             {
                                 claims.Add(new Claim(loginInfo.LoginProvider + ":id", claim.Value));
                             }
-                            else if (claim.Type.Equals("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/name"))
+                            else if (claim.Type.Equals(ClaimTypes.Name))
                             {
                                 claims.Add(new Claim(loginInfo.LoginProvider + ":name", claim.Value));
                             }
