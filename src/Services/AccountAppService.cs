@@ -44,14 +44,10 @@ namespace Volo.Abp.Account
 
         public virtual async Task<IdentityUserDto> SmartSigninAsync(SmartSigninDto input)
         {
-            var users = new[]
+            // Looked up one way at a time, so the first account whose password checks ends the search.
+            foreach (var findAsync in new Func<string, Task<IdentityUser>>[] { _userManager.FindByNameAsync, _userManager.FindByEmailAsync, FindByPhoneNumberAsync })
             {
-                await _userManager.FindByNameAsync(input.Account).ConfigureAwait(false),
-                await _userManager.FindByEmailAsync(input.Account).ConfigureAwait(false),
-                await FindByPhoneNumberAsync(input.Account).ConfigureAwait(false)
-            };
-            foreach (var user in users)
-            {
+                var user = await findAsync(input.Account).ConfigureAwait(false);
                 if (user != null && await _userManager.CheckPasswordAsync(user, input.Password).ConfigureAwait(false))
                 {
                     return new IdentityUserDto { Id = user.Id };
